@@ -462,7 +462,7 @@ namespace BetterRowing
             return RowingSeatSupport.CrewSeatAllowed(Utils.GetPrefabName(_ship.gameObject), AttachPath(_seats[seat].m_attachPoint, transform));
         }
 
-        internal void Send(Player player, int mode, float skill, int seat = -1, bool reverse = false, double rhythmTime = double.NaN)
+        internal void Send(Player player, int mode, float skill = 0, int seat = -1, bool reverse = false, double rhythmTime = double.NaN)
         {
             if (!_view || !_view.IsValid()) return;
             ZPackage package = new ZPackage();

@@ -26,7 +26,7 @@ public sealed class RowingSoloPreview : MonoBehaviour
     /// <summary>
     /// Assigned whenever a preview starts; it is only read while _rowing is set.
     /// </summary>
-    RowingRhythm _rhythm = null!;
+    RowingRhythm _rhythm = default;
     void Awake() => _instance = this;
 
     internal static void StopForTest()
