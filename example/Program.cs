@@ -1,5 +1,6 @@
 // The start: plays the host's part (the game and BepInEx) around the plug-in, and prints what the
 // plug-in did. Usage: dotnet run --project example -- load
+//                    dotnet run --project example -- helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N]
 using System;
 using System.Linq;
 using BepInEx.Configuration;
@@ -17,8 +18,9 @@ static class Program
         switch (command)
         {
             case "load": Load(); return 0;
+            case "helm": Helm(args); return 0;
             default:
-                Console.WriteLine("usage: dotnet run --project example -- load");
+                Console.WriteLine("usage: dotnet run --project example -- load | helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N]");
                 return 2;
         }
     }
@@ -68,6 +70,54 @@ static class Program
         Engine.Frame();
         Console.WriteLine("Plug-in object alive: " + (bool)manager + ", components left: " + manager.Components().Length);
         PrintPatches();
+    }
+
+    static string Option(string[] args, string name, string fallback)
+    {
+        int i = Array.IndexOf(args, name);
+        return i >= 0 && i + 1 < args.Length ? args[i + 1] : fallback;
+    }
+
+    static float Number(string[] args, string name, float fallback) => float.Parse(Option(args, name, fallback.ToString(System.Globalization.CultureInfo.InvariantCulture)), System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>One player at the helm of a fresh boat, paddling, holding Shift unless told not to.</summary>
+    static void Helm(string[] args)
+    {
+        string boat = Option(args, "--boat", "VikingShip");
+        bool vanilla = args.Contains("--vanilla"), shift = !args.Contains("--no-shift");
+        Engine.Reset();
+        Prefabs.World();
+        Plugin plugin = vanilla ? null : LoadPlugin();
+        Ship ship = Prefabs.Ship(boat, Vector3.zero);
+        Player player = Player.m_localPlayer = Prefabs.Player(1, "Captain", ZNet.LocalPeer, Vector3.zero);
+        player.m_stamina = Number(args, "--stamina", player.m_maxStamina);
+        // The skill the plug-in registered, read from Jotunn's registry as the game would.
+        Skills.SkillType rowing = vanilla ? Skills.SkillType.None : SkillManager.Instance.Registered.First(s => s.Value.Name == "Rowing").Key;
+        if (!vanilla) player.SetSkillLevel(rowing, Number(args, "--skill", 0));
+        player.TakeHelm(ship);
+        ship.SetSpeedSetting(args.Contains("--back") ? Ship.Speed.Back : Ship.Speed.Slow);
+        if (shift) Input.Press(KeyCode.LeftShift);
+        Console.WriteLine($"{boat}, {ship.GetSpeedSetting()}, {(shift ? "holding Shift" : "no Shift")}{(vanilla ? ", without the plug-in" : "")}");
+        float start = player.GetStamina(), top = 0, spent = 0, last = start;
+        string feedback = "";
+        Engine.FrameEnded += () =>
+        {
+            top = Math.Max(top, Math.Abs(ship.GetSpeed()));
+            spent += Math.Max(0, last - player.GetStamina()); last = player.GetStamina();
+            string text = GUI.Records.FirstOrDefault(r => r.Text != null && r.Text.Contains("stamina"))?.Text;
+            if (text != null && text != feedback) Console.WriteLine($"  feedback: \"{text}\"");
+            feedback = text ?? "";
+        };
+        int seconds = (int)Number(args, "--seconds", 20);
+        for (int s = 1; s <= seconds; s++)
+        {
+            Engine.Run(1);
+            float xp = !vanilla && player.Raised.TryGetValue(rowing, out float paid) ? paid : 0;
+            Console.WriteLine($"t={s,3}s speed {ship.GetSpeed(),6:F2} m/s  stamina {player.GetStamina(),6:F1}" + (vanilla ? "" : $"  skill {player.GetSkillLevel(rowing),5:F1}  XP paid {xp,6:F2}"));
+        }
+        Console.WriteLine($"Top speed {top:F2} m/s; stamina spent {spent:F1}");
+        if (plugin) UnityEngine.Object.Destroy(plugin.gameObject);
+        Engine.Frame();
     }
 
     static void PrintPatches()

@@ -14,19 +14,29 @@ public sealed class Host : IDisposable
     public readonly Plugin Plugin;
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "betterrowing-tests-" + Guid.NewGuid().ToString("N"));
 
-    public Host(string config = null)
+    public Host(string config = null, bool load = true)
     {
         Engine.Reset(); ZNet.Outbox.Clear(); ZNet.IsSinglePlayer = false;
         BepInEx.Paths.BepInExRootPath = Folder;
         if (config != null) { Directory.CreateDirectory(Path.Combine(Folder, "config")); File.WriteAllText(Path.Combine(Folder, "config", Plugin.Guid + ".cfg"), config); }
         Prefabs.World();
-        Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        if (load) Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+    }
+
+    /// <summary>A boat afloat with one local player at its helm, the speed set as given.</summary>
+    public (Ship ship, Player player) AtHelm(string boat, Ship.Speed speed)
+    {
+        Ship ship = Prefabs.Ship(boat, Vector3.zero);
+        Player player = Player.m_localPlayer = Prefabs.Player(1, "Captain", ZNet.LocalPeer, Vector3.zero);
+        player.TakeHelm(ship);
+        ship.SetSpeedSetting(speed);
+        return (ship, player);
     }
 
     public void Dispose()
     {
         if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);
         Engine.Frame(); Engine.Reset();
-        Directory.Delete(Folder, true);
+        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
     }
 }

@@ -61,7 +61,7 @@ public static class Prefabs
         Layout layout = Layouts[prefab];
         GameObject root = new GameObject(prefab + "(Clone)");
         root.SetActive(false);
-        root.transform.position = new Vector3(position.x, Floating.SeaLevel - 0.1f, position.z);
+        root.transform.position = new Vector3(position.x, Floating.SeaLevel - 0.5f, position.z);
         root.AddComponent<ZNetView>();
         Rigidbody body = root.AddComponent<Rigidbody>(); body.mass = layout.Mass;
         Transform interactive = Child(root.transform, "interactive", Vector3.zero).transform;

@@ -56,8 +56,9 @@ public class Ship : MonoBehaviour
         Vector3 forward = transform.forward;
         if (water > -9990f)
         {
-            // Buoyancy: a damped spring holds the centre of mass under the water line.
-            float depth = water + m_waterLevelOffset + m_disableLevel * 0.5f - centre.y;
+            // Buoyancy: a damped spring holds the centre of mass 0.2 m under the level where the
+            // hull counts as in the water (water + m_waterLevelOffset + m_disableLevel).
+            float depth = water + m_waterLevelOffset + m_disableLevel - 0.2f - centre.y;
             velocity.y += (depth * 8f - velocity.y * 4f) * fixedDeltaTime;
             // Drag along the hull and much more across it (the keel).
             float along = Vector3.Dot(velocity, forward);
