@@ -1,6 +1,7 @@
 // The start: plays the host's part (the game and BepInEx) around the plug-in, and prints what the
 // plug-in did. Usage: dotnet run --project example -- load
 //                    dotnet run --project example -- helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N]
+//                    dotnet run --project example -- crew [--boat NAME] [--seat N] [--taps OFFSETS] [--ctrl] [--helm slow|back] [--remote OFFSETS] [--handover BEAT]
 using System;
 using System.Linq;
 using BepInEx.Configuration;
@@ -19,8 +20,10 @@ static class Program
         {
             case "load": Load(); return 0;
             case "helm": Helm(args); return 0;
+            case "crew": Crew.Run(args); return 0;
             default:
-                Console.WriteLine("usage: dotnet run --project example -- load | helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N]");
+                Console.WriteLine("usage: dotnet run --project example -- load | helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N]"
+                    + " | crew [--boat NAME] [--seat N] [--taps OFFSETS] [--ctrl] [--helm slow|back] [--remote OFFSETS] [--handover BEAT]");
                 return 2;
         }
     }
@@ -72,13 +75,16 @@ static class Program
         PrintPatches();
     }
 
-    static string Option(string[] args, string name, string fallback)
+    /// <summary>The feedback text RowingInput drew this frame (drawn with the skin's own label style), if any.</summary>
+    internal static string Feedback() => GUI.Records.FirstOrDefault(r => r.Style == GUI.skin.label)?.Text;
+
+    internal static string Option(string[] args, string name, string fallback)
     {
         int i = Array.IndexOf(args, name);
         return i >= 0 && i + 1 < args.Length ? args[i + 1] : fallback;
     }
 
-    static float Number(string[] args, string name, float fallback) => float.Parse(Option(args, name, fallback.ToString(System.Globalization.CultureInfo.InvariantCulture)), System.Globalization.CultureInfo.InvariantCulture);
+    internal static float Number(string[] args, string name, float fallback) => float.Parse(Option(args, name, fallback.ToString(System.Globalization.CultureInfo.InvariantCulture)), System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>One player at the helm of a fresh boat, paddling, holding Shift unless told not to.</summary>
     static void Helm(string[] args)
@@ -104,7 +110,7 @@ static class Program
         {
             top = Math.Max(top, Math.Abs(ship.GetSpeed()));
             spent += Math.Max(0, last - player.GetStamina()); last = player.GetStamina();
-            string text = GUI.Records.FirstOrDefault(r => r.Text != null && r.Text.Contains("stamina"))?.Text;
+            string text = Feedback();
             if (text != null && text != feedback) Console.WriteLine($"  feedback: \"{text}\"");
             feedback = text ?? "";
         };

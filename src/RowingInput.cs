@@ -205,6 +205,14 @@ public sealed class RowingInput : MonoBehaviour
         if (!Plugin.Instance || !Plugin.Instance.ShowHud.Value || !_ship || !_player || _player.IsDead() ||
             !Hud.instance || Hud.IsUserHidden() || !Application.isFocused || !_player.TakeInput()) return;
         if (Minimap.instance && Minimap.instance.m_mode == Minimap.MapMode.Large) return;
+        // The stroke feedback shows below the screen centre, with or without the crew panel.
+        if (Time.unscaledTime < _feedbackUntil)
+        {
+            Color feedbackColor = GUI.color;
+            GUI.color = _feedbackColor;
+            GUI.Label(new Rect(Screen.width / 2f - 150, Screen.height * .62f, 300, 30), _feedback, GUI.skin.label);
+            GUI.color = feedbackColor;
+        }
         int players = _ship.CrewFrame?.Rows.Length ?? 0;
         bool solo = RowingSoloTest.IsActive(_ship); bool helm = _ship.HelmsmanSeated;
         if (!Plugin.Instance.ShowCrewHud.Value ||

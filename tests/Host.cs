@@ -33,6 +33,32 @@ public sealed class Host : IDisposable
         return (ship, player);
     }
 
+    /// <summary>A boat afloat with the sails raised and the local player on a crew seat.</summary>
+    public (Ship ship, Player player) Seated(string boat, int seat)
+    {
+        Ship ship = Prefabs.Ship(boat, Vector3.zero);
+        Player player = Player.m_localPlayer = Prefabs.Player(1, "Rower", ZNet.LocalPeer, Vector3.zero);
+        player.Sit(ship.GetComponentsInChildren<Chair>(true)[seat]);
+        return (ship, player);
+    }
+
+    public static RowingRhythm Rhythm(Ship ship)
+    {
+        RowingRhythm.TryDecode(ship.GetComponent<ZNetView>().GetZDO().GetByteArray("betterrowing_rhythm"), out RowingRhythm rhythm);
+        return rhythm;
+    }
+
+    public static void RunUntil(double time) { while (Engine.Clock + Step <= time + 1e-6) Engine.Frame(Step); }
+
+    public const float Step = 1f / 60f;
+
+    /// <summary>Taps the key so that it is down in the frame at the given time.</summary>
+    public static void Tap(double time, KeyCode key = KeyCode.LeftShift)
+    {
+        RunUntil(time - Step);
+        Input.Press(key); Engine.Frame(Step); Input.Release(key);
+    }
+
     public void Dispose()
     {
         if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);
