@@ -19,7 +19,9 @@ static class Crew
     static string _feedback;
     static (bool, bool)? _controls;
     static int _seen, _clockSeen;
-    static bool _playingOwner;
+    static bool _playingOwner, _hud, _drum;
+    internal static int _hits;
+    static readonly Dictionary<AudioSource, double> _scheduled = new Dictionary<AudioSource, double>();
 
     static string F(double v) => v.ToString("+0.00;-0.00", CultureInfo.InvariantCulture);
 
@@ -41,9 +43,48 @@ static class Crew
         var controls = (_local.LastCrouch, _local.LastDodge);
         if (_controls != controls) Console.WriteLine($"  controls: crouch {(controls.Item1 ? "allowed" : "refused")}, dodge {(controls.Item2 ? "allowed" : "refused")}");
         _controls = controls;
-        string text = Program.Feedback();
-        if (text != null && text != _feedback) Console.WriteLine($"  feedback: \"{text}\"");
-        _feedback = text;
+        GUIRecord shown = GUI.Records.FirstOrDefault(r => r.Style == GUI.skin.label);
+        if (shown != null && shown.Text != _feedback) Console.WriteLine($"  feedback: \"{shown.Text}\"" + (_hud ? $" #{ColorUtility.ToHtmlStringRGB(shown.Color)}" : ""));
+        _feedback = shown?.Text;
+        if (_drum) Drum();
+    }
+
+    static bool Same(Color a, Color b) => Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) < 0.01f;
+
+    /// <summary>What the crew panel drew this frame, read from the GUI records.</summary>
+    static void Hud(string when)
+    {
+        if (!_hud) return;
+        var records = GUI.Records.Where(r => r.Style != GUI.skin.label).ToList();
+        if (records.Count == 0) { Console.WriteLine($"  HUD ({when}): nothing drawn"); return; }
+        Console.WriteLine($"  HUD ({when}): panel {records[0].Rect}");
+        foreach (GUIRecord label in records.Where(r => r.Text != null)) Console.WriteLine($"    \"{label.Text}\" #{ColorUtility.ToHtmlStringRGB(label.Color)}");
+        GUIRecord Band(Color c) => records.FirstOrDefault(r => r.Texture != null && Same(r.Color, c) && Mathf.Abs(r.Rect.height - 6) < 0.1f);
+        GUIRecord good = Band(RowingCrewHud.GoodColor), perfect = Band(RowingCrewHud.PerfectColor);
+        GUIRecord marker = records.FirstOrDefault(r => r.Texture != null && Same(r.Color, Color.white) && Mathf.Abs(r.Rect.width - 2) < 0.1f && Mathf.Abs(r.Rect.height - 10) < 0.1f);
+        if (good != null && marker != null)
+        {
+            float centre = good.Rect.x + good.Rect.width / 2, at = marker.Rect.x + 1 - centre;
+            Console.WriteLine($"    meter: marker {at:+0.0;-0.0;0.0} px from centre ({(at < 0 ? "left" : "right")}), good band ±{good.Rect.width / 2:0.0} px, perfect band ±{perfect.Rect.width / 2:0.0} px");
+        }
+        GUIRecord drum = records.FirstOrDefault(r => r.Texture?.name == "BetterRowing_HudDrum");
+        if (drum != null) Console.WriteLine($"    drum strike {(drum.Rect.width - 48) / 2:0.00}");
+    }
+
+    /// <summary>Every drum hit the plug-in's beat audio scheduled on the DSP clock since the last frame.</summary>
+    internal static void Drum()
+    {
+        foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.gameObject.name == "Better Rowing shared beat"))
+        {
+            double start = source.ScheduledStart;
+            if (double.IsNaN(start) || _scheduled.TryGetValue(source, out double last) && last == start) continue;
+            _scheduled[source] = start;
+            RowingRhythm rhythm = Rhythm();
+            bool pickup = source.clip.name.Contains("pickups");
+            long beat = pickup ? rhythm.Beat(start + RowingDrumPattern.PickupLead(rhythm.Period, rhythm.Window)) : rhythm.Beat(start);
+            if (!pickup) _hits++;
+            Console.WriteLine($"  drum: \"{source.clip.name}\" scheduled at DSP {start:0.000} ({start - AudioSettings.dspTime:0.000} s ahead) for beat {beat} at {rhythm.At(beat):0.000}, volume {source.volume:0.00}");
+        }
     }
 
     static void RunUntil(double time) { while (Engine.Clock + Step <= time + 1e-6) Tick(); }
@@ -117,6 +158,8 @@ static class Crew
             Console.WriteLine($"Remote rower (peer {RemotePeer}) on {Path(remoteSeat)}");
         }
         if (args.Contains("--ctrl")) Input.Press(KeyCode.LeftControl);
+        _hud = args.Contains("--hud"); _drum = args.Contains("--drum"); _hits = 0; _scheduled.Clear();
+        if (args.Contains("--large-map")) Minimap.instance.m_mode = Minimap.MapMode.Large;
         if (taps.FirstOrDefault()?[0] == "early")
         {
             taps.RemoveAt(0);
@@ -148,6 +191,7 @@ static class Crew
                     float stamina = _local.GetStamina();
                     Tap();
                     Console.WriteLine($"  you tap Shift at {F(offset)} s: stamina {stamina:0.0} -> {_local.GetStamina():0.0}");
+                    Hud("at the tap");
                     continue;
                 }
                 Tick();
@@ -161,6 +205,8 @@ static class Crew
                 if (_view.IsOwner()) _view.Deliver(RemotePeer, "BetterRowing_Input_v2", Stroke(3, remoteSeat, false, Engine.Clock));
                 Console.WriteLine($"  remote rower strokes at {F(offset)} s: " + (zdo.GetLong("betterrowing_lastBeat_3", -1) != before ? "accepted" : "not counted"));
             }
+            RunUntil(at + rhythm.Period * 0.5);
+            Hud("between beats");
             RunUntil(at + rhythm.Period * 0.7);
             RowingCrewFrame frame = Frame();
             foreach (RowingCrewRow row in frame?.Rhythm == rhythm.Revision ? frame.Rows : new RowingCrewRow[0])
@@ -170,6 +216,7 @@ static class Crew
             Console.WriteLine($"  XP paid {Xp() - xp:0.###}, speed {_ship.GetSpeed():0.00} m/s, yaw rate {_ship.GetComponent<Rigidbody>().angularVelocity.y * Mathf.Rad2Deg:+0.0;-0.0;0.0} deg/s");
             PrintRpcs();
         }
+        if (_drum) Console.WriteLine($"Drum hits scheduled: {_hits}" + (_hits == 0 ? " (BeatSound off, or a helmsman with no other rower)" : ""));
         UnityEngine.Object.Destroy(plugin.gameObject);
         Engine.Frame();
     }

@@ -1,6 +1,6 @@
 // The start: plays the host's part (the game and BepInEx) around the plug-in, and prints what the
 // plug-in did. Usage: dotnet run --project example -- load
-//                    dotnet run --project example -- helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N]
+//                    dotnet run --project example -- helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N] [--drum]
 //                    dotnet run --project example -- crew [--boat NAME] [--seat N] [--taps OFFSETS] [--ctrl] [--helm slow|back] [--remote OFFSETS] [--handover BEAT]
 using System;
 using System.Linq;
@@ -22,7 +22,7 @@ static class Program
             case "helm": Helm(args); return 0;
             case "crew": Crew.Run(args); return 0;
             default:
-                Console.WriteLine("usage: dotnet run --project example -- load | helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N]"
+                Console.WriteLine("usage: dotnet run --project example -- load | helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N] [--drum]"
                     + " | crew [--boat NAME] [--seat N] [--taps OFFSETS] [--ctrl] [--helm slow|back] [--remote OFFSETS] [--handover BEAT]");
                 return 2;
         }
@@ -113,6 +113,7 @@ static class Program
             string text = Feedback();
             if (text != null && text != feedback) Console.WriteLine($"  feedback: \"{text}\"");
             feedback = text ?? "";
+            if (args.Contains("--drum")) Crew.Drum();
         };
         int seconds = (int)Number(args, "--seconds", 20);
         for (int s = 1; s <= seconds; s++)
@@ -122,6 +123,7 @@ static class Program
             Console.WriteLine($"t={s,3}s speed {ship.GetSpeed(),6:F2} m/s  stamina {player.GetStamina(),6:F1}" + (vanilla ? "" : $"  skill {player.GetSkillLevel(rowing),5:F1}  XP paid {xp,6:F2}"));
         }
         Console.WriteLine($"Top speed {top:F2} m/s; stamina spent {spent:F1}");
+        if (args.Contains("--drum")) Console.WriteLine($"Drum hits scheduled: {Crew._hits}" + (Crew._hits == 0 ? " (the helmsman hears the drum only while another player rows)" : ""));
         if (plugin) UnityEngine.Object.Destroy(plugin.gameObject);
         Engine.Frame();
     }
