@@ -19,7 +19,11 @@ static class Crew
     static string _feedback;
     static (bool, bool)? _controls;
     static int _seen, _clockSeen;
-    static bool _playingOwner, _hud, _drum;
+    static bool _playingOwner, _hud, _drum, _visuals;
+    static Mesh _hullMesh;
+    static bool _portsShown;
+    static readonly List<(double time, float phase, Player rower)> _samples = new List<(double, float, Player)>();
+    static readonly Dictionary<AudioSource, bool> _playing = new Dictionary<AudioSource, bool>();
     internal static int _hits;
     static readonly Dictionary<AudioSource, double> _scheduled = new Dictionary<AudioSource, double>();
 
@@ -47,6 +51,7 @@ static class Crew
         if (shown != null && shown.Text != _feedback) Console.WriteLine($"  feedback: \"{shown.Text}\"" + (_hud ? $" #{ColorUtility.ToHtmlStringRGB(shown.Color)}" : ""));
         _feedback = shown?.Text;
         if (_drum) Drum();
+        if (_visuals) Visuals();
     }
 
     static bool Same(Color a, Color b) => Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) < 0.01f;
@@ -85,6 +90,65 @@ static class Crew
             if (!pickup) _hits++;
             Console.WriteLine($"  drum: \"{source.clip.name}\" scheduled at DSP {start:0.000} ({start - AudioSettings.dspTime:0.000} s ahead) for beat {beat} at {rhythm.At(beat):0.000}, volume {source.volume:0.00}");
         }
+    }
+
+    static Transform Find(Transform t, string name) => t.GetComponentsInChildren<Transform>(true).FirstOrDefault(c => c.name == name);
+
+    /// <summary>Ports, oars, the bone layer, water effects and blade sounds, read from the objects the plug-in made.</summary>
+    static void Visuals()
+    {
+        MeshFilter hull = Find(_ship.transform, "hull").GetComponent<MeshFilter>();
+        MeshRenderer mask = Find(_ship.transform, "watermask").GetComponent<MeshRenderer>();
+        bool cut = hull.sharedMesh != _hullMesh;
+        if (cut != (bool)Find(_ship.transform, "BetterRowing_OarPorts") || cut != (mask.sharedMaterial.name == "BetterRowing_PortWaterMask") || cut == _portsShown) { }
+        else if (cut)
+        {
+            Console.WriteLine($"  ports installed: hull mesh \"{hull.sharedMesh.name}\" {_hullMesh.triangles.Length / 3} -> {hull.sharedMesh.triangles.Length / 3} triangles, " +
+                $"{Find(_ship.transform, "BetterRowing_OarPorts").childCount} port frame beams, water mask material \"{mask.sharedMaterial.name}\" with _PortCount {mask.sharedMaterial.Get("_PortCount")}");
+        }
+        else
+        {
+            Console.WriteLine($"  ports removed: original hull mesh \"{hull.sharedMesh.name}\" ({hull.sharedMesh.triangles.Length / 3} triangles) and water mask material \"{mask.sharedMaterial.name}\" are back");
+        }
+        _portsShown = cut;
+        foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.gameObject.name.StartsWith("Blade ")))
+        {
+            bool playing = source.isPlaying, was = _playing.TryGetValue(source, out bool p) && p;
+            double start = source.ScheduledStart;
+            if (playing && (!was || source.name.EndsWith("contact") && _scheduled.TryGetValue(source, out double last) && last != start))
+                Console.WriteLine($"  sound: {source.gameObject.name}: \"{source.clip.name}\" at volume {source.volume:0.00}");
+            _playing[source] = playing; _scheduled[source] = start;
+        }
+        foreach (var sample in _samples.Where(x => Engine.Clock >= x.time - 1e-6).ToList())
+        {
+            _samples.Remove(sample);
+            var oars = _ship.GetComponentsInChildren<MeshFilter>(true).Where(f => f.gameObject.name == "BetterRowing_OriginalOar"
+                && Vector3.Distance(f.transform.position, sample.rower.transform.position) < 1.5f).ToList();
+            Console.WriteLine($"  phase {sample.phase:0.00} of {sample.rower.GetPlayerName()}'s stroke: {oars.Count} oar(s)" + (oars.Count == 0 ? "" :
+                $" (mesh \"{oars[0].sharedMesh.name}\", materials {string.Join(", ", oars[0].GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name))})"));
+            foreach (MeshFilter oar in oars)
+            {
+                Vector3 tip = oar.transform.TransformPoint(new Vector3(4f, 0, 0));
+                WaterVolume volume = null;
+                Console.WriteLine($"    oar {(oar.gameObject.activeSelf ? "shown" : "hidden")}, blade tip {tip}, {tip.y - Floating.GetWaterLevel(tip, ref volume):+0.00;-0.00} m above water");
+            }
+            RowingWaterEffectsWorld world = RowingWaterEffectsWorld.Current;
+            if (world) Console.WriteLine($"    water effects: {world.ActiveRings} rings (splash and ripples), {world.ActiveDrops} droplets");
+            if (sample.phase == 0.5f)
+            {
+                Transform spine = sample.rower.transform.Find("Visual/Armature/Hips/Spine");
+                Quaternion rest = Quaternion.AngleAxis(8f, Vector3.right), now = spine.localRotation;
+                float angle = 2f * Mathf.Asin(Mathf.Min(1f, (Quaternion.Inverse(rest) * now) is var d ? Mathf.Sqrt(d.x * d.x + d.y * d.y + d.z * d.z) : 0)) * Mathf.Rad2Deg;
+                Console.WriteLine($"    body: Spine local rotation {now}, {angle:0.0} deg from rest");
+            }
+        }
+    }
+
+    /// <summary>Samples the stroke the owner published for the rower's seat at phases 0, 0.25, 0.5, 0.75 and its end.</summary>
+    static void Sample(Player rower, string seat)
+    {
+        if (!_visuals || !RowingVisualWire.TryDecode(_view.GetZDO().GetByteArray("betterrowing_visual2_" + seat), out RowingVisualMessage m) || m.IsStop || m.Player != rower.GetPlayerID()) return;
+        foreach (float phase in new[] { 0f, 0.25f, 0.5f, 0.75f, 1f }) _samples.Add((m.Started + phase * m.Duration, phase, rower));
     }
 
     static void RunUntil(double time) { while (Engine.Clock + Step <= time + 1e-6) Tick(); }
@@ -158,7 +222,10 @@ static class Crew
             Console.WriteLine($"Remote rower (peer {RemotePeer}) on {Path(remoteSeat)}");
         }
         if (args.Contains("--ctrl")) Input.Press(KeyCode.LeftControl);
-        _hud = args.Contains("--hud"); _drum = args.Contains("--drum"); _hits = 0; _scheduled.Clear();
+        _hud = args.Contains("--hud"); _drum = args.Contains("--drum"); _visuals = args.Contains("--visuals"); _hits = 0; _scheduled.Clear();
+        _samples.Clear(); _playing.Clear(); _portsShown = false;
+        _hullMesh = Find(_ship.transform, "hull").GetComponent<MeshFilter>().sharedMesh;
+        int oarsOff = int.Parse(Program.Option(args, "--oars-off", "-1"));
         if (args.Contains("--large-map")) Minimap.instance.m_mode = Minimap.MapMode.Large;
         if (taps.FirstOrDefault()?[0] == "early")
         {
@@ -172,6 +239,11 @@ static class Crew
         for (int b = 0; b < Math.Max(taps.Count, remote.Count); b++)
         {
             if (b == handover) Handover();
+            if (b == oarsOff)
+            {
+                ((BepInEx.Configuration.ConfigEntry<bool>)plugin.Config.Entries.First(e => e.Key == "AnimatedOars")).Value = false;
+                Console.WriteLine("AnimatedOars turned off");
+            }
             if (b == handover + 1 && handover >= 0) PlayNewOwner();
             RowingRhythm rhythm = Rhythm();
             var events = new List<(double offset, bool local)>();
@@ -192,6 +264,7 @@ static class Crew
                     Tap();
                     Console.WriteLine($"  you tap Shift at {F(offset)} s: stamina {stamina:0.0} -> {_local.GetStamina():0.0}");
                     Hud("at the tap");
+                    Sample(_local, Path(seat));
                     continue;
                 }
                 Tick();
@@ -204,10 +277,11 @@ static class Crew
                 }
                 if (_view.IsOwner()) _view.Deliver(RemotePeer, "BetterRowing_Input_v2", Stroke(3, remoteSeat, false, Engine.Clock));
                 Console.WriteLine($"  remote rower strokes at {F(offset)} s: " + (zdo.GetLong("betterrowing_lastBeat_3", -1) != before ? "accepted" : "not counted"));
+                Sample(rower, Path(remoteSeat));
             }
             RunUntil(at + rhythm.Period * 0.5);
             Hud("between beats");
-            RunUntil(at + rhythm.Period * 0.7);
+            RunUntil(at + rhythm.Period * (_visuals ? 1.2 : 0.7) + (_visuals ? 0.2 : 0));
             RowingCrewFrame frame = Frame();
             foreach (RowingCrewRow row in frame?.Rhythm == rhythm.Revision ? frame.Rows : new RowingCrewRow[0])
                 if (row.Beat == beat) Console.WriteLine($"  graded: {(row.Player == 1 ? "You" : row.Name)} {RowingCrewRules.GradeLabel(row, rhythm, Engine.Clock)} (offset {F(row.Offset)}, direction {row.Direction}, perfect chain {row.PerfectChain})");

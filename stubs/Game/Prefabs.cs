@@ -2,6 +2,7 @@
 // the prefabs Raft, Karve, VikingShip, VikingShip_Ashlands and Player, built as Instantiate would.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -11,20 +12,46 @@ public static class Prefabs
 
     sealed class Layout
     {
-        public float HalfWidth, Length, Mass, Deck; public Vector3 Helm; public Vector3[] Seats;
+        public float HalfWidth, Length, Mass; public Vector3 Helm; public Vector3[] Seats;
     }
 
+    // Ship-local: the hull floats with y 0.5 at the water line; walls rise from 0 to 1.5 at x = ±HalfWidth.
     static readonly Dictionary<string, Layout> Layouts = new Dictionary<string, Layout>
     {
-        ["Raft"] = new Layout { HalfWidth = 1.5f, Length = 3f, Mass = 300f, Deck = 0.3f, Helm = new Vector3(0, 0.5f, -1.2f), Seats = new Vector3[0] },
-        ["Karve"] = new Layout { HalfWidth = 1.3f, Length = 8f, Mass = 600f, Deck = 0.4f, Helm = new Vector3(0, 0.8f, -3.2f),
-            Seats = new[] { new Vector3(-0.8f, 0.5f, 0.5f), new Vector3(0.8f, 0.5f, 0.5f) } },
-        ["VikingShip"] = new Layout { HalfWidth = 1.9f, Length = 18f, Mass = 1500f, Deck = 0.5f, Helm = new Vector3(0, 1.2f, -7.5f),
-            Seats = new[] { new Vector3(-1.2f, 0.6f, 3f), new Vector3(1.2f, 0.6f, 3f), new Vector3(-1.2f, 0.6f, 1f), new Vector3(1.2f, 0.6f, -4f), new Vector3(1.2f, 0.6f, 1f), new Vector3(0, 0.6f, -1f) } },
-        ["VikingShip_Ashlands"] = new Layout { HalfWidth = 2.1f, Length = 22f, Mass = 2000f, Deck = 0.6f, Helm = new Vector3(0, 1.4f, -9.5f),
-            Seats = new[] { new Vector3(-1.4f, 0.7f, 5f), new Vector3(1.4f, 0.7f, 5f), new Vector3(-1.4f, 0.7f, 3f), new Vector3(1.4f, 0.7f, 3f),
-                new Vector3(-1.4f, 0.7f, 1f), new Vector3(1.4f, 0.7f, 1f), new Vector3(-1.4f, 0.7f, -1f), new Vector3(1.4f, 0.7f, -1f), new Vector3(0, 0.9f, -6f) } },
+        ["Raft"] = new Layout { HalfWidth = 1.5f, Length = 3f, Mass = 300f, Helm = new Vector3(0, 0.8f, -1.2f), Seats = new[] { new Vector3(-0.7f, 0.8f, 0.3f), new Vector3(0.7f, 0.8f, 0.3f) } },
+        ["Karve"] = new Layout { HalfWidth = 1.3f, Length = 8f, Mass = 600f, Helm = new Vector3(0, 1f, -3.2f),
+            Seats = new[] { new Vector3(-0.8f, 0.8f, 0.5f), new Vector3(0.8f, 0.8f, 0.5f), new Vector3(0, 0.8f, -1f) } },
+        ["VikingShip"] = new Layout { HalfWidth = 1.9f, Length = 18f, Mass = 1500f, Helm = new Vector3(0, 1.2f, -7.5f),
+            Seats = new[] { new Vector3(-1.2f, 0.8f, 3f), new Vector3(1.2f, 0.8f, 3f), new Vector3(-1.2f, 0.8f, 1f), new Vector3(1.2f, 0.8f, -4f), new Vector3(1.2f, 0.8f, 1f) } },
+        ["VikingShip_Ashlands"] = new Layout { HalfWidth = 2.1f, Length = 22f, Mass = 2000f, Helm = new Vector3(0, 1.4f, -9.5f),
+            Seats = new[] { new Vector3(-1.4f, 0.8f, 5f), new Vector3(1.4f, 0.8f, 5f), new Vector3(-1.4f, 0.8f, 3f), new Vector3(1.4f, 0.8f, 3f),
+                new Vector3(-1.4f, 0.8f, 1f), new Vector3(1.4f, 0.8f, 1f), new Vector3(-1.4f, 0.8f, -1f), new Vector3(1.4f, 0.8f, -1f), new Vector3(0, 0.9f, -6f) } },
     };
+
+    /// <summary>An open box: two side walls, bow and stern in 1 m panels from y 0 to 1.5, and a floor at 0.2.</summary>
+    static Mesh Hull(float w, float length)
+    {
+        var vertices = new List<Vector3>(); var triangles = new List<int>();
+        void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d)
+        {
+            int i = vertices.Count; vertices.AddRange(new[] { a, b, c, d });
+            triangles.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
+        }
+        float half = length / 2;
+        for (float z = -half; z < half - 1e-3f; z += 1f)
+        {
+            float z1 = Mathf.Min(z + 1f, half);
+            Quad(new Vector3(-w, 0, z), new Vector3(-w, 1.5f, z), new Vector3(-w, 1.5f, z1), new Vector3(-w, 0, z1));
+            Quad(new Vector3(w, 0, z1), new Vector3(w, 1.5f, z1), new Vector3(w, 1.5f, z), new Vector3(w, 0, z));
+        }
+        Quad(new Vector3(-w, 0, half), new Vector3(-w, 1.5f, half), new Vector3(w, 1.5f, half), new Vector3(w, 0, half));
+        Quad(new Vector3(w, 0, -half), new Vector3(w, 1.5f, -half), new Vector3(-w, 1.5f, -half), new Vector3(-w, 0, -half));
+        Quad(new Vector3(-w, 0.2f, -half), new Vector3(-w, 0.2f, half), new Vector3(w, 0.2f, half), new Vector3(w, 0.2f, -half));
+        Mesh mesh = new Mesh { name = "hull" };
+        mesh.SetVertices(vertices); mesh.SetTriangles(triangles, 0); mesh.uv = vertices.Select(v => new Vector2(v.z, v.y)).ToArray();
+        mesh.RecalculateNormals();
+        return mesh;
+    }
 
     /// <summary>The scene's singletons: ZNet, Hud, Minimap, AudioMan and a camera.</summary>
     public static void World()
@@ -64,6 +91,15 @@ public static class Prefabs
         root.transform.position = new Vector3(position.x, Floating.SeaLevel - 0.5f, position.z);
         root.AddComponent<ZNetView>();
         Rigidbody body = root.AddComponent<Rigidbody>(); body.mass = layout.Mass;
+        GameObject hull = Child(root.transform, "hull", Vector3.zero);
+        hull.AddComponent<MeshFilter>().sharedMesh = Hull(layout.HalfWidth, layout.Length);
+        Material wood = new Material(Shader.Find("Standard")) { name = prefab + "_wood" };
+        wood.SetColor("_Color", Color.white); wood.SetTexture("_MainTex", Texture2D.whiteTexture);
+        hull.AddComponent<MeshRenderer>().sharedMaterial = wood;
+        GameObject mask = Child(root.transform, "watermask", new Vector3(0, 0.25f, 0));
+        Mesh box = Hull(layout.HalfWidth - 0.05f, layout.Length - 0.1f); box.name = "watermask";
+        mask.AddComponent<MeshFilter>().sharedMesh = box;
+        mask.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/WaterMask")) { name = "water_mask", renderQueue = 2999 };
         Transform interactive = Child(root.transform, "interactive", Vector3.zero).transform;
         GameObject helm = Child(interactive, "rudder_button", layout.Helm);
         ShipControlls controls = helm.AddComponent<ShipControlls>();
@@ -83,7 +119,7 @@ public static class Prefabs
     static readonly (string path, HumanBodyBones? bone, Vector3 local)[] Rig =
     {
         ("Armature", null, new Vector3(0, 0, 0)),
-        ("Armature/Hips", HumanBodyBones.Hips, new Vector3(0, 0.95f, 0)),
+        ("Armature/Hips", HumanBodyBones.Hips, new Vector3(0, 0.25f, 0)),
         ("Armature/Hips/Spine", HumanBodyBones.Spine, new Vector3(0, 0.12f, 0)),
         ("Armature/Hips/Spine/Spine1", null, new Vector3(0, 0.14f, 0)),
         ("Armature/Hips/Spine/Spine1/Spine2", null, new Vector3(0, 0.14f, 0)),
@@ -124,6 +160,8 @@ public static class Prefabs
             GameObject go = Child(parent, path.Substring(slash + 1), local);
             if (bone.HasValue) animator.MapBone(bone.Value, go.transform);
         }
+        // The controller's seated rest pose leans the spine forward a little.
+        visual.transform.Find("Armature/Hips/Spine").localRotation = Quaternion.AngleAxis(8f, Vector3.right);
         animator.CaptureRest();
         root.SetActive(true);
         view.GetZDO().SetOwner(peer);

@@ -101,8 +101,10 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
+        Material[] _materials = new Material[0];
+        /// <summary>A copy each way, as Unity's.</summary>
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
         /// <summary>The world-space box of the mesh on this object.</summary>
         public Bounds bounds
         {
