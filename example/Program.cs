@@ -1,7 +1,8 @@
 // The start: plays the host's part (the game and BepInEx) around the plug-in, and prints what the
 // plug-in did. Usage: dotnet run --project example -- load
 //                    dotnet run --project example -- helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N] [--drum]
-//                    dotnet run --project example -- crew [--boat NAME] [--seat N] [--taps OFFSETS] [--ctrl] [--helm slow|back] [--remote OFFSETS] [--handover BEAT]
+//                    dotnet run --project example -- crew [--boat NAME] [--seat N] [--taps OFFSETS] [--ctrl] [--helm slow|back] [--remote OFFSETS] [--handover BEAT] [--hud] [--drum] [--large-map] [--visuals] [--oars-off BEAT]
+//                    dotnet run --project example -- solo [--boat NAME] [--keys SCRIPT]
 using System;
 using System.Linq;
 using BepInEx.Configuration;
@@ -21,6 +22,7 @@ static class Program
             case "load": Load(); return 0;
             case "helm": Helm(args); return 0;
             case "crew": Crew.Run(args); return 0;
+            case "solo": Solo.Run(args); return 0;
             default:
                 Console.WriteLine("usage: dotnet run --project example -- load | helm [--boat NAME] [--back] [--seconds N] [--no-shift] [--vanilla] [--skill LEVEL] [--stamina N] [--drum]"
                     + " | crew [--boat NAME] [--seat N] [--taps OFFSETS] [--ctrl] [--helm slow|back] [--remote OFFSETS] [--handover BEAT]");
