@@ -24,7 +24,7 @@ static class Crew
     static bool _portsShown;
     static readonly List<(double time, float phase, Player rower)> _samples = new List<(double, float, Player)>();
     static readonly Dictionary<AudioSource, bool> _playing = new Dictionary<AudioSource, bool>();
-    internal static int _hits;
+    static int _hits;
     static readonly Dictionary<AudioSource, double> _scheduled = new Dictionary<AudioSource, double>();
 
     static string F(double v) => v.ToString("+0.00;-0.00", CultureInfo.InvariantCulture);
@@ -77,7 +77,7 @@ static class Crew
     }
 
     /// <summary>Every drum hit the plug-in's beat audio scheduled on the DSP clock since the last frame.</summary>
-    internal static void Drum()
+    static void Drum()
     {
         foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.gameObject.name == "Better Rowing shared beat"))
         {

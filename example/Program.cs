@@ -80,6 +80,18 @@ static class Program
     /// <summary>The feedback text RowingInput drew this frame (drawn with the skin's own label style), if any.</summary>
     internal static string Feedback() => GUI.Records.FirstOrDefault(r => r.Style == GUI.skin.label)?.Text;
 
+    static readonly System.Collections.Generic.Dictionary<AudioSource, double> Scheduled = new();
+
+    /// <summary>Main drum hits the plug-in's beat audio scheduled since the last call (pickups aside).</summary>
+    internal static int NewDrumHits()
+    {
+        int hits = 0;
+        foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+            if (source.clip && source.clip.name.Contains("drum") && !double.IsNaN(source.ScheduledStart) && (!Scheduled.TryGetValue(source, out double last) || last != source.ScheduledStart))
+            { Scheduled[source] = source.ScheduledStart; hits++; }
+        return hits;
+    }
+
     internal static string Option(string[] args, string name, string fallback)
     {
         int i = Array.IndexOf(args, name);
@@ -108,6 +120,7 @@ static class Program
         Console.WriteLine($"{boat}, {ship.GetSpeedSetting()}, {(shift ? "holding Shift" : "no Shift")}{(vanilla ? ", without the plug-in" : "")}");
         float start = player.GetStamina(), top = 0, spent = 0, last = start;
         string feedback = "";
+        int hits = 0;
         Engine.FrameEnded += () =>
         {
             top = Math.Max(top, Math.Abs(ship.GetSpeed()));
@@ -115,7 +128,7 @@ static class Program
             string text = Feedback();
             if (text != null && text != feedback) Console.WriteLine($"  feedback: \"{text}\"");
             feedback = text ?? "";
-            if (args.Contains("--drum")) Crew.Drum();
+            if (args.Contains("--drum")) hits += NewDrumHits();
         };
         int seconds = (int)Number(args, "--seconds", 20);
         for (int s = 1; s <= seconds; s++)
@@ -125,7 +138,7 @@ static class Program
             Console.WriteLine($"t={s,3}s speed {ship.GetSpeed(),6:F2} m/s  stamina {player.GetStamina(),6:F1}" + (vanilla ? "" : $"  skill {player.GetSkillLevel(rowing),5:F1}  XP paid {xp,6:F2}"));
         }
         Console.WriteLine($"Top speed {top:F2} m/s; stamina spent {spent:F1}");
-        if (args.Contains("--drum")) Console.WriteLine($"Drum hits scheduled: {Crew._hits}" + (Crew._hits == 0 ? " (the helmsman hears the drum only while another player rows)" : ""));
+        if (args.Contains("--drum")) Console.WriteLine($"Drum hits scheduled: {hits}" + (hits == 0 ? " (the helmsman hears the drum only while another player rows)" : ""));
         if (plugin) UnityEngine.Object.Destroy(plugin.gameObject);
         Engine.Frame();
     }

@@ -32,13 +32,11 @@ static class Solo
         Player player = Player.m_localPlayer = Prefabs.Player(1, "Rower", ZNet.LocalPeer, Vector3.zero);
         player.Sit(seat);
         Console.WriteLine($"{boat}: seated on {seat.name}, speed {ship.GetSpeedSetting()}, helm empty, single-player");
-        int messages = 0, hits = 0; double nextStatus = 1, lastHit = double.NaN; float lastXp = 0;
+        int messages = 0, hits = 0; double nextStatus = 1; float lastXp = 0;
         void Frame()
         {
             Engine.Frame(Step);
-            // Drum hits the plug-in's beat audio scheduled (the main voice's clips are the "drum" ones).
-            foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
-                if (source.clip && source.clip.name.Contains("drum") && !double.IsNaN(source.ScheduledStart) && source.ScheduledStart != lastHit) { lastHit = source.ScheduledStart; hits++; }
+            hits += Program.NewDrumHits();
             foreach (var (_, text) in player.Messages.Skip(messages)) Console.WriteLine($"  t={Engine.Clock:0.00} message: \"{text}\"");
             messages = player.Messages.Count;
             if (Engine.Clock < nextStatus) return;
