@@ -267,15 +267,14 @@ static class Crew
                     Sample(_local, Path(seat));
                     continue;
                 }
-                Tick();
                 ZDO zdo = _view.GetZDO(); long before = zdo.GetLong("betterrowing_lastBeat_3", -1);
                 if (!wrongPeerSent)
                 {
-                    _view.Deliver(WrongPeer, "BetterRowing_Input_v2", Stroke(3, remoteSeat, false, Engine.Clock));
+                    _view.Deliver(WrongPeer, "BetterRowing_Input_v2", Stroke(3, remoteSeat, false, at + offset));
                     wrongPeerSent = true;
                     Console.WriteLine($"  remote stroke from wrong peer {WrongPeer}: " + (zdo.GetLong("betterrowing_lastBeat_3", -1) == before ? "refused" : "accepted"));
                 }
-                if (_view.IsOwner()) _view.Deliver(RemotePeer, "BetterRowing_Input_v2", Stroke(3, remoteSeat, false, Engine.Clock));
+                if (_view.IsOwner()) _view.Deliver(RemotePeer, "BetterRowing_Input_v2", Stroke(3, remoteSeat, false, at + offset));
                 Console.WriteLine($"  remote rower strokes at {F(offset)} s: " + (zdo.GetLong("betterrowing_lastBeat_3", -1) != before ? "accepted" : "not counted"));
                 Sample(rower, Path(remoteSeat));
             }
