@@ -28,7 +28,6 @@ namespace UnityEngine
         readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
         readonly Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
         readonly Dictionary<Transform, Quaternion> _rest = new Dictionary<Transform, Quaternion>();
-        internal readonly List<PlayableGraph> Outputs = new List<PlayableGraph>();
         public Avatar avatar { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool isHuman => avatar && avatar.isHuman;
@@ -58,7 +57,7 @@ namespace UnityEngine.Playables
 
     public struct PlayableGraph
     {
-        internal sealed class Data { public bool Alive = true, Playing; public readonly List<(Animator target, int order, Func<bool> run)> Outputs = new(); }
+        internal sealed class Data { public bool Alive = true, Playing; public readonly List<AnimationPlayableOutput.Node> Outputs = new(); }
         internal static readonly List<PlayableGraph> Graphs = new List<PlayableGraph>();
         internal Data data;
         public static PlayableGraph Create(string name) => new PlayableGraph { data = new Data() };
@@ -69,7 +68,8 @@ namespace UnityEngine.Playables
         internal void Evaluate()
         {
             if (!IsValid() || !data.Playing) return;
-            foreach (var output in data.Outputs.OrderBy(o => o.order)) if (output.target && output.target.isActiveAndEnabled) output.run();
+            foreach (var output in data.Outputs.OrderBy(o => o.Order))
+                if (output.Target && output.Target.isActiveAndEnabled) output.Source?.Job?.ProcessAnimation(new AnimationStream { animator = output.Target });
         }
         public override bool Equals(object o) => o is PlayableGraph g && g.data == data;
         public override int GetHashCode() => data?.GetHashCode() ?? 0;
@@ -129,7 +129,7 @@ namespace UnityEngine.Animations
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target)
         {
             Node node = new Node { Target = target };
-            graph.data.Outputs.Add((target, 0, () => { if (node.Source?.Job != null) node.Source.Job.ProcessAnimation(new AnimationStream { animator = node.Target }); return true; }));
+            graph.data.Outputs.Add(node);
             return new AnimationPlayableOutput { node = node };
         }
     }
