@@ -47,7 +47,7 @@ static class Crew
         var controls = (_local.LastCrouch, _local.LastDodge);
         if (_controls != controls) Console.WriteLine($"  controls: crouch {(controls.Item1 ? "allowed" : "refused")}, dodge {(controls.Item2 ? "allowed" : "refused")}");
         _controls = controls;
-        GUIRecord shown = GUI.Records.FirstOrDefault(r => r.Style == GUI.skin.label);
+        GUIRecord shown = Program.Feedback();
         if (shown != null && shown.Text != _feedback) Console.WriteLine($"  feedback: \"{shown.Text}\"" + (_hud ? $" #{ColorUtility.ToHtmlStringRGB(shown.Color)}" : ""));
         _feedback = shown?.Text;
         if (_drum) Drum();
@@ -100,17 +100,16 @@ static class Crew
         MeshFilter hull = Find(_ship.transform, "hull").GetComponent<MeshFilter>();
         MeshRenderer mask = Find(_ship.transform, "watermask").GetComponent<MeshRenderer>();
         bool cut = hull.sharedMesh != _hullMesh;
-        if (cut != (bool)Find(_ship.transform, "BetterRowing_OarPorts") || cut != (mask.sharedMaterial.name == "BetterRowing_PortWaterMask") || cut == _portsShown) { }
-        else if (cut)
+        // Reported once the hull, the frames and the mask all agree, and only when that changes.
+        bool settled = cut == (bool)Find(_ship.transform, "BetterRowing_OarPorts") && cut == (mask.sharedMaterial.name == "BetterRowing_PortWaterMask");
+        if (settled && cut != _portsShown)
         {
-            Console.WriteLine($"  ports installed: hull mesh \"{hull.sharedMesh.name}\" {_hullMesh.triangles.Length / 3} -> {hull.sharedMesh.triangles.Length / 3} triangles, " +
-                $"{Find(_ship.transform, "BetterRowing_OarPorts").childCount} port frame beams, water mask material \"{mask.sharedMaterial.name}\" with _PortCount {mask.sharedMaterial.Get("_PortCount")}");
+            _portsShown = cut;
+            Console.WriteLine(cut
+                ? $"  ports installed: hull mesh \"{hull.sharedMesh.name}\" {_hullMesh.triangles.Length / 3} -> {hull.sharedMesh.triangles.Length / 3} triangles, " +
+                  $"{Find(_ship.transform, "BetterRowing_OarPorts").childCount} port frame beams, water mask material \"{mask.sharedMaterial.name}\" with _PortCount {mask.sharedMaterial.Get("_PortCount")}"
+                : $"  ports removed: original hull mesh \"{hull.sharedMesh.name}\" ({hull.sharedMesh.triangles.Length / 3} triangles) and water mask material \"{mask.sharedMaterial.name}\" are back");
         }
-        else
-        {
-            Console.WriteLine($"  ports removed: original hull mesh \"{hull.sharedMesh.name}\" ({hull.sharedMesh.triangles.Length / 3} triangles) and water mask material \"{mask.sharedMaterial.name}\" are back");
-        }
-        _portsShown = cut;
         foreach (AudioSource source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.gameObject.name.StartsWith("Blade ")))
         {
             bool playing = source.isPlaying, was = _playing.TryGetValue(source, out bool p) && p;

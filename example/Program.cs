@@ -78,7 +78,7 @@ static class Program
     }
 
     /// <summary>The feedback text RowingInput drew this frame (drawn with the skin's own label style), if any.</summary>
-    internal static string Feedback() => GUI.Records.FirstOrDefault(r => r.Style == GUI.skin.label)?.Text;
+    internal static GUIRecord Feedback() => GUI.Records.FirstOrDefault(r => r.Style == GUI.skin.label);
 
     static readonly System.Collections.Generic.Dictionary<AudioSource, double> Scheduled = new();
 
@@ -125,7 +125,7 @@ static class Program
         {
             top = Math.Max(top, Math.Abs(ship.GetSpeed()));
             spent += Math.Max(0, last - player.GetStamina()); last = player.GetStamina();
-            string text = Feedback();
+            string text = Feedback()?.Text;
             if (text != null && text != feedback) Console.WriteLine($"  feedback: \"{text}\"");
             feedback = text ?? "";
             if (args.Contains("--drum")) hits += NewDrumHits();
