@@ -79,14 +79,14 @@ public static class RowingDrumPattern
         int gap = (int)Math.Round(PickupGap(period) * Rate) * Channels;
         float[] first = Quiet.Value[variation & 1];
         float[] second = Quiet.Value[(variation + 1) & 1];
-        float[] output = new float[gap + first.Length];
+        float[] output = new float[Math.Max(first.Length, gap + second.Length)];
         for (int i = 0; i < first.Length; i++)
         {
             // The first pickup is played at 0.82 gain so the second sounds like the lead-in to the
             // beat.
             output[i] += first[i] * .82f;
-            output[gap + i] += second[i];
         }
+        for (int i = 0; i < second.Length; i++) output[gap + i] += second[i];
         if (!boosted) return output;
         return Master(output);
     }

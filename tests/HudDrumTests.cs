@@ -105,6 +105,19 @@ public class HudDrumTests
         Assert.Equal(0.0, RowingDrumPattern.PickupLead(1.2f, 0.22f));
         Assert.Throws<System.ArgumentOutOfRangeException>(() => RowingDrumPattern.Hit(3.1f));
         Assert.Throws<System.ArgumentOutOfRangeException>(() => RowingDrumPattern.Pickups(2f, 0.4f));
+        // Pickup files of different lengths: the second, 24000 samples in, is neither overrun nor cut.
+        var quiet = (System.Lazy<float[][]>)typeof(RowingDrumPattern)
+            .GetField("Quiet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        float[] saved = quiet.Value[1];
+        try
+        {
+            quiet.Value[1] = Enumerable.Repeat(0.5f, 10000).ToArray();
+            Assert.Equal(48000, RowingDrumPattern.Pickups(2f, 0.22f, 0, false).Length);
+            quiet.Value[1] = Enumerable.Repeat(0.5f, 60000).ToArray();
+            float[] longer = RowingDrumPattern.Pickups(2f, 0.22f, 0, false);
+            Assert.Equal((84000, 0.5f), (longer.Length, longer[^1]));
+        }
+        finally { quiet.Value[1] = saved; }
     }
 
     [Fact]
