@@ -148,7 +148,7 @@ namespace BetterRowing
       beat = -1; phase = 0;
       if (!rhythm.Valid || !RowingMath.Finite(time)) return false;
       // The preview starts 0.15 s after the epoch, and anything earlier yields no beat.
-      double elapsed = time - rhythm.Epoch - 0.15;
+      double elapsed = time - rhythm.Epoch - RowingVisualWire.LeadSeconds;
       if (elapsed < 0) return false;
       beat = (long)Math.Floor(elapsed / rhythm.Period);
       phase = (float)((elapsed - beat * rhythm.Period) / rhythm.Period);

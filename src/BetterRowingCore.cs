@@ -9,7 +9,7 @@ namespace BetterRowing
     public const float PortSleeveDepth = 0.12f;
     public static float Clamp(float value, float min, float max) { return Math.Max(min, Math.Min(max, value)); }
     public static bool Finite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value); }
-    public static bool Fresh(double now, double sent) { return Finite(now) && Finite(sent) && Math.Abs(now - sent) <= 0.65; }
+    public static bool Fresh(double now, double sent) { return Finite(now) && Finite(sent) && Math.Abs(now - sent) <= RowingRhythm.MaximumInputAge; }
   public static bool StopCanCancel(double sent, long latestStrokeTicks) {
     return Finite(sent) && sent >= latestStrokeTicks / 10000000.0;
   }

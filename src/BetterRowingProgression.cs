@@ -38,7 +38,7 @@ namespace BetterRowing
     public int Count { get; private set; }
     public static float Multiplier(int count) { return 1 + (Math.Max(1, Math.Min(MaximumChain, count)) - 1) * 0.1f; }
     public static bool Pending(long beat, RowingRhythm rhythm, double now) {
-      return rhythm.Valid && beat >= 0 && RowingMath.Finite(now) && now <= rhythm.At(beat + 1) + rhythm.Window + 0.65;
+      return rhythm.Valid && beat >= 0 && RowingMath.Finite(now) && now <= rhythm.At(beat + 1) + rhythm.Window + RowingRhythm.MaximumInputAge;
     }
     public bool Attempt(long rhythm, int seat, long beat, float quality) {
       // Rejects a rhythm revision older than the stored one, and any beat at or before the last

@@ -13,7 +13,7 @@ namespace BetterRowing
             GameObject root = new GameObject("BetterRowing_OarPorts");
             root.transform.SetParent(boat, false);
             Mesh cube = Cube();
-            const float depth = 0.12f;
+            const float depth = RowingMath.PortSleeveDepth;
             const float thickness = 0.025f;
             foreach (RowingPortData port in ports)
             {

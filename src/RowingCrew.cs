@@ -67,7 +67,7 @@ namespace BetterRowing
             {
                 // Names must already be in SafeName form, so decoding never needs to rewrite them,
                 // and a perfect chain requires an active frame and a perfect graded beat.
-                if (row.Player == 0 || !players.Add(row.Player) || row.Seat < 0 || row.Seat > 4095 || !seats.Add(row.Seat) || row.Side < -1 || row.Side > 1 || row.Name == null || row.Name != RowingCrewRules.SafeName(row.Name) || row.Beat < -1 || !RowingMath.Finite(row.Quality) || row.Quality < 0 || row.Quality > 1 || !RowingMath.Finite(row.Offset) || Math.Abs(row.Offset) > 1.51f || row.PerfectChain < 0 || row.PerfectChain > 6 || (row.PerfectChain > 0 && (!frame.Active || row.Beat < 0 || row.Quality < .99f))) return false;
+                if (row.Player == 0 || !players.Add(row.Player) || row.Seat < 0 || row.Seat > 4095 || !seats.Add(row.Seat) || row.Side < -1 || row.Side > 1 || row.Name == null || row.Name != RowingCrewRules.SafeName(row.Name) || row.Beat < -1 || !RowingMath.Finite(row.Quality) || row.Quality < 0 || row.Quality > 1 || !RowingMath.Finite(row.Offset) || Math.Abs(row.Offset) > 1.51f || row.PerfectChain < 0 || row.PerfectChain > RowingPerfectCombo.MaximumChain || (row.PerfectChain > 0 && (!frame.Active || row.Beat < 0 || row.Quality < .99f))) return false;
                 // A row without a beat (-1) must carry zero direction, quality and offset; a
                 // graded row must have direction 1 or -1.
                 if (row.Beat < 0 ? row.Direction != 0 || row.Quality != 0 || row.Offset != 0 : row.Direction != 1 && row.Direction != -1) return false;

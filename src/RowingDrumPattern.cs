@@ -48,7 +48,7 @@ public static class RowingDrumPattern
         float[] source = (boosted ? LoudMain : Main).Value[variation & 1];
         // The stroke is cut to end 0.38 seconds before the next beat so consecutive hits never
         // overlap. Example: period 0.8 allows 0.42 s, or 20160 frames.
-        int frames = Math.Min(source.Length / 2, (int)Math.Floor((period - .35 - .03) * Rate));
+        int frames = Math.Min(source.Length / Channels, (int)Math.Floor((period - .35 - .03) * Rate));
         float[] output = new float[frames * Channels];
         // Copies interleaved stereo, so the length is frames times two.
         Array.Copy(source, output, output.Length);
@@ -144,11 +144,11 @@ public static class RowingDrumPattern
 
     private static float[] Limit(float[] samples, float inputGain)
     {
-        int frames = samples.Length / 2;
+        int frames = samples.Length / Channels;
         float[] gains = new float[frames];
         for (int i = 0; i < frames; i++)
         {
-            float peak = Math.Max(Math.Abs(samples[i * 2]), Math.Abs(samples[i * 2 + 1])) * inputGain;
+            float peak = Math.Max(Math.Abs(samples[i * Channels]), Math.Abs(samples[i * Channels + 1])) * inputGain;
             gains[i] = peak > PeakCeiling ? PeakCeiling / peak : 1f;
         }
         // 3 ms attack ahead of each peak, 60 ms release after it.
@@ -166,7 +166,7 @@ public static class RowingDrumPattern
             // rate.
             gain = Math.Min(gains[i], (float)(1 - (1 - gain) * release));
             for (int channel = 0; channel < Channels; channel++)
-                output[i * 2 + channel] = samples[i * 2 + channel] * inputGain * gain;
+                output[i * Channels + channel] = samples[i * Channels + channel] * inputGain * gain;
         }
         return output;
     }
@@ -205,7 +205,7 @@ public static class RowingDrumPattern
                 {
                     // Requires PCM format 1, 2 channels, 48000 Hz, 192000 bytes per second, 4-byte
                     // frames, 16 bits.
-                    if (size < 16 || reader.ReadUInt16() != 1 || reader.ReadUInt16() != 2 ||
+                    if (size < 16 || reader.ReadUInt16() != 1 || reader.ReadUInt16() != Channels ||
                         reader.ReadInt32() != Rate || reader.ReadInt32() != 192000 ||
                         reader.ReadUInt16() != 4 || reader.ReadUInt16() != 16)
                         throw new InvalidDataException("Expected 48 kHz stereo PCM16 drum");

@@ -70,7 +70,7 @@ namespace BetterRowing
         {
             RowingCrewBonus current = direction > 0 ? _forwardBonus : _backBonus;
             if (beat < current.Beat || (beat == current.Beat && count <= current.Count)) return;
-            RowingCrewBonus bonus = new RowingCrewBonus { Beat = beat, Count = Math.Min(32, count), At = LocalVisualTime };
+            RowingCrewBonus bonus = new RowingCrewBonus { Beat = beat, Count = Math.Min(RowingCrewWire.MaxRows, count), At = LocalVisualTime };
             if (direction > 0) _forwardBonus = bonus;
             else _backBonus = bonus;
             _crewDirty = true;
@@ -84,7 +84,7 @@ namespace BetterRowing
             SyncVisualOwner();
             RowingCrewFrame frame;
             // Packets larger than 6 KiB are refused before decoding.
-            if (packet.Size() <= 6 * 1024 && RowingCrewWire.TryDecode(packet.GetArray(), out frame)) _crewState.Accept(frame, sender);
+            if (packet.Size() <= RowingCrewWire.MaxBytes && RowingCrewWire.TryDecode(packet.GetArray(), out frame)) _crewState.Accept(frame, sender);
         }
 
         void ReadCrewSnapshot()
@@ -151,7 +151,7 @@ namespace BetterRowing
                 row.Side = RowingMath.Side(transform.InverseTransformPoint(_seats[best].m_attachPoint.position).x);
                 rows.Add(row);
                 // The frame holds at most 32 rows.
-                if (rows.Count == 32) break;
+                if (rows.Count == RowingCrewWire.MaxRows) break;
             }
             rows.Sort((a, b) => a.Seat.CompareTo(b.Seat));
             List<long> gone = new List<long>();
@@ -279,8 +279,8 @@ namespace BetterRowing
         internal float Period => Rhythm.Valid ? Rhythm.Period : Setting("period", 1.2f);
         internal float Window => Rhythm.Valid ? Rhythm.Window : Setting("window", 0.22f);
         internal float Perfect => Rhythm.Valid ? Rhythm.Perfect : Setting("perfect", 0.08f);
-        internal float HelmDrain => Setting("helmDrain", 6.5f);
-        internal float StrokeCost => Setting("strokeCost", 6.5f);
+        internal float HelmDrain => Setting("helmDrain", RowingMath.CaptainStaminaPerSecond);
+        internal float StrokeCost => Setting("strokeCost", RowingMath.CrewStaminaPerStroke);
         /// <summary>
         /// Clients treat the hull as enabled only after the owner has published protocol 2.
         /// </summary>
@@ -568,7 +568,7 @@ namespace BetterRowing
         void ReceiveVisual(long sender, ZPackage packet)
         {
             if (!_view.IsValid() || sender != _view.GetZDO().GetOwner() || Application.isBatchMode) return;
-            try { SyncVisualOwner(); RowingVisualMessage message; if (packet.Size() <= 512 && RowingVisualWire.TryDecode(packet.GetArray(), out message)) AcceptVisual(message, sender); }
+            try { SyncVisualOwner(); RowingVisualMessage message; if (packet.Size() <= RowingVisualWire.MaxBytes && RowingVisualWire.TryDecode(packet.GetArray(), out message)) AcceptVisual(message, sender); }
             catch (Exception error) { Plugin.Instance?.LoggerForNetwork("Ignored rowing visual packet: " + error.GetType().Name); }
         }
 
@@ -610,7 +610,7 @@ namespace BetterRowing
             long revision = Math.Max(zdo.GetLong("betterrowing_visualRevision", 0) + 1, (long)(Now * 1e7));
             // A real stroke starts 0.15 s after it is issued, which gives clients time to receive
             // it; a stop (player 0) takes effect right away.
-            RowingVisualMessage message = new RowingVisualMessage { Owner = zdo.GetOwner(), Revision = revision, Player = player, Seat = slot.Path, Side = side, Direction = direction, Issued = now, Started = now + (player == 0 ? 0 : 0.15), Duration = duration };
+            RowingVisualMessage message = new RowingVisualMessage { Owner = zdo.GetOwner(), Revision = revision, Player = player, Seat = slot.Path, Side = side, Direction = direction, Issued = now, Started = now + (player == 0 ? 0 : RowingVisualWire.LeadSeconds), Duration = duration };
             byte[] bytes = RowingVisualWire.Encode(message);
             zdo.Set("betterrowing_visualRevision", revision); zdo.Set(slot.Key, bytes);
             slot.Published = message; slot.Snapshot = bytes;

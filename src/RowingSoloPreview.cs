@@ -122,7 +122,7 @@ public sealed class RowingSoloPreview : MonoBehaviour
         {
             Owner = 1L, Revision = _rhythm.Revision + beat, Player = _player!.GetPlayerID(), Direction = _direction,
             Side = RowingMath.Side(_rowing.transform.InverseTransformPoint(anchor.position).x),
-            Issued = _rhythm.At(beat), Started = _rhythm.At(beat) + 0.15, Duration = _rhythm.Period
+            Issued = _rhythm.At(beat), Started = _rhythm.At(beat) + RowingVisualWire.LeadSeconds, Duration = _rhythm.Period
         };
         RowingVisual.StartStroke(_player, _rowing, _seat, message, quality);
     }
