@@ -140,7 +140,7 @@ public sealed class RowingCrewHud : IDisposable
             rect.height - 10 - strike * 2), _drum);
         GUI.color = Color.white;
         Stick(new Vector2(rect.x + 8, rect.y + 5), new Vector2(rect.x + 22 - lift * 12, rect.y + 23 - lift * 20));
-        Stick(new Vector2(rect.x + 40, rect.y + 5), new Vector2(rect.x + 30 + lift * 10, rect.y + RowHeight - lift * 19));
+        Stick(new Vector2(rect.x + 40, rect.y + 5), new Vector2(rect.x + 30 + lift * 10, rect.y + 24 - lift * 19));
     }
 
     private static void Stick(Vector2 from, Vector2 to)

@@ -155,7 +155,7 @@ namespace BetterRowing {
       }
       // Time step is capped at 0.25 s with a 35 ms time constant; for dt 0.016 about 37% of the
       // gap closes per frame.
-      float responseMax=dt<=0?1:1-Mathf.Exp(-Mathf.Min(dt,DrakkarWaveCorrectionDegrees)/.035f);
+      float responseMax=dt<=0?1:1-Mathf.Exp(-Mathf.Min(dt,.25f)/.035f);
       // Jumps over 1.5 m snap instead of easing.
       if(!initialized || Mathf.Abs(filtered-desired)>1.5f) filtered=desired; else filtered=Mathf.Lerp(filtered,desired,responseMax);
       initialized=true;
@@ -169,7 +169,7 @@ namespace BetterRowing {
       float min=-Mathf.Min(yawLimit,65*Mathf.Deg2Rad),max=Mathf.Min(yawLimit,35*Mathf.Deg2Rad);
       float clamped=Mathf.Clamp(pitch,min,max);
       // This hull allows only ±0.25 degrees around the authored pitch.
-      if(_profile.boat=="VikingShip_Ashlands") { float cap=.25f*Mathf.Deg2Rad;clamped=Mathf.Clamp(clamped,neutral-cap,neutral+cap); }
+      if(_profile.boat=="VikingShip_Ashlands") { float cap=DrakkarWaveCorrectionDegrees*Mathf.Deg2Rad;clamped=Mathf.Clamp(clamped,neutral-cap,neutral+cap); }
       Limited|=Mathf.Abs(pitch-clamped)>.0001f;
       var shaftNow=forward*Mathf.Cos(clamped)+_boat.up*Mathf.Sin(clamped);
       var newAxis=(Quaternion.FromToRotation(axis,shaftNow)*authored.rotation).normalized;
