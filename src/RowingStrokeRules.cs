@@ -5,7 +5,7 @@ public static class RowingStrokeRules
     /// <summary>
     /// Mode values that TryAttempt accepts; any other mode is refused.
     /// </summary>
-    const int Pulled = 2, Reverse = 3;
+    const int Pulled = 2, Missed = 3;
 
     /// <summary>
     /// Without a captain, raised sails are enough; with one, the helm must be set forward or
@@ -26,15 +26,15 @@ public static class RowingStrokeRules
         int mode, long lastRhythm, long lastBeat, out long beat, out float quality)
     {
         beat = -1; quality = 0f;
-        if (mode != Pulled && mode != Reverse) return false;
+        if (mode != Pulled && mode != Missed) return false;
         if (!rhythm.Valid || revision != rhythm.Revision || !rhythm.Fresh(now, sent) || !rhythm.CanSubmit(sent))
             return false;
         beat = rhythm.Beat(sent);
         // Refuses a second attempt on the same or an earlier beat of one rhythm revision.
         if (lastRhythm == revision && beat <= lastBeat) return false;
         quality = rhythm.Quality(sent);
-        // Reverse mode only succeeds when the attempt scores no quality.
-        return mode != Reverse || quality <= 0f;
+        // Missed mode only succeeds when the attempt scores no quality.
+        return mode != Missed || quality <= 0f;
     }
 
     public static float Power(float crewPower, float skill, float quality, float pulse,
