@@ -99,7 +99,7 @@ namespace BetterRowing {
         /// patched call reaches freed resources.
         /// </summary>
         private void OnDestroy() {
-            RowingInput i=GetComponent<RowingInput>(); if(i){i.enabled=false;UnityEngine.Object.Destroy(i);}
+            RowingInput input=GetComponent<RowingInput>(); if(input){input.enabled=false;UnityEngine.Object.Destroy(input);}
             RowingSoloPreview preview=GetComponent<RowingSoloPreview>();if(preview){preview.enabled=false;UnityEngine.Object.Destroy(preview);}
             RowingSoloTest test=GetComponent<RowingSoloTest>();if(test){test.enabled=false;UnityEngine.Object.Destroy(test);}
             _harmony?.UnpatchSelf(); RowingVisual.StopAll(); RowingWaterEffects.ReleaseAll(); OarPorts.StopAll(); OarPortWaterMask.Release(); RowingAnimationAssets.Release(); OarAsset.Release();

@@ -31,7 +31,7 @@ namespace BetterRowing
             if (!_materials.TryGetValue(key, out Material[] materials))
             {
                 Material source = null;
-                float area = -1f;
+                float largest = -1f;
                 // Picks the opaque material (render queue below 3000) with _Color and _MainTex
                 // from the renderer with the largest bounding-box volume. Oars this add-on made
                 // and anything under a Player are skipped. If nothing qualifies, source stays
@@ -40,14 +40,14 @@ namespace BetterRowing
                 {
                     if (r.name.StartsWith("BetterRowing", StringComparison.Ordinal) || r.GetComponentInParent<Player>()) { continue; }
                     Vector3 s = r.bounds.size;
-                    float a = s.x * s.y * s.z;
+                    float volume = s.x * s.y * s.z;
                     foreach (Material m in r.sharedMaterials)
                     {
-                        // The a <= area test keeps the first material of the largest renderer,
+                        // The volume <= largest test keeps the first material of the largest renderer,
                         // since later materials of the same renderer tie.
-                        if (!m || m.renderQueue >= 3000 || !m.HasProperty("_Color") || !m.HasProperty("_MainTex") || a <= area) { continue; }
+                        if (!m || m.renderQueue >= 3000 || !m.HasProperty("_Color") || !m.HasProperty("_MainTex") || volume <= largest) { continue; }
                         source = m;
-                        area = a;
+                        largest = volume;
                     }
                 }
                 materials = RowingOarStyle.Materials(source, _wood, boat, variant);

@@ -97,7 +97,7 @@ namespace BetterRowing
                         // polygon with n vertices gives n - 2 triangles.
                         for (int v = 1; v + 1 < polygon.Count; v++)
                         {
-                            int first0 = cutPositions.Count;
+                            int start = cutPositions.Count;
                             cutPositions.Add(polygon[0]);
                             cutPositions.Add(polygon[v]);
                             cutPositions.Add(polygon[v + 1]);
@@ -105,12 +105,12 @@ namespace BetterRowing
                             // from clipping exactly on a box face and are dropped.
                             if (Vector3.Cross(polygon[v].p - polygon[0].p, polygon[v + 1].p - polygon[0].p).sqrMagnitude < 1e-16f)
                             {
-                                cutPositions.RemoveRange(first0, 3);
+                                cutPositions.RemoveRange(start, 3);
                                 continue;
                             }
-                            newTriangles.Add(first0);
-                            newTriangles.Add(first0 + 1);
-                            newTriangles.Add(first0 + 2);
+                            newTriangles.Add(start);
+                            newTriangles.Add(start + 1);
+                            newTriangles.Add(start + 2);
                             if (cutTriangle)
                             {
                                 // The reverse copy lists the vertices in the opposite order and

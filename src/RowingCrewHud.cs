@@ -173,13 +173,13 @@ public sealed class RowingCrewHud : IDisposable
         {
             float dx = x - Size / 2f;
             // Body half-width swells from 29 at the top to 34 at the bottom along a quarter sine.
-            float centerWidth = 29 + 5 * Mathf.Sin(Mathf.Clamp01((y - 20) / 47f) * Mathf.PI * .5f);
+            float halfWidth = 29 + 5 * Mathf.Sin(Mathf.Clamp01((y - 20) / 47f) * Mathf.PI * .5f);
             Color color = Color.clear;
-            if (y >= 20 && y <= 67 && Mathf.Abs(dx) <= centerWidth)
+            if (y >= 20 && y <= 67 && Mathf.Abs(dx) <= halfWidth)
             {
                 float band = (x + 3) % 12 < 2 ? .65f : 1;
-                float lightning = .94f + .06f * Mathf.Sin(x * 8 + y * .7f);
-                color = new Color(.38f, .23f, .12f) * band * lightning;
+                float lighting = .94f + .06f * Mathf.Sin(x * 8 + y * .7f);
+                color = new Color(.38f, .23f, .12f) * band * lighting;
                 color.a = 1;
                 if (y < 24 || y > 60) color = new Color(.58f, .42f, .21f);
                 float stitch = (y - 25) * .34f;
@@ -190,10 +190,10 @@ public sealed class RowingCrewHud : IDisposable
             }
             // Ellipse test for the head: 35 wide and 11 tall around (48, 67); values above 0.78
             // form its dark rim.
-            float pickup = dx * dx / (35f * 35f) + (y - 67) * (y - 67) / (11f * 11f);
-            if (pickup <= 1)
+            float head = dx * dx / (35f * 35f) + (y - 67) * (y - 67) / (11f * 11f);
+            if (head <= 1)
             {
-                color = pickup > .78f ? new Color(.37f, .25f, .13f) :
+                color = head > .78f ? new Color(.37f, .25f, .13f) :
                     new Color(.75f, .65f, .43f) * (.94f + .06f * Mathf.Sin(x * 3 + y * 7));
                 color.a = 1;
             }

@@ -100,8 +100,8 @@ public sealed class RowingInput : MonoBehaviour
             return;
         }
 
-        bool controllerPressed = ShiftHeld && (Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightControl));
-        if (!ShiftPressed && !controllerPressed) return;
+        bool controlPressed = ShiftHeld && (Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightControl));
+        if (!ShiftPressed && !controlPressed) return;
 
         if (!boat.RhythmReady || !boat.Rhythm.CanSubmit(rhythmNow))
         {
@@ -208,10 +208,10 @@ public sealed class RowingInput : MonoBehaviour
         // The stroke feedback shows below the screen centre, with or without the crew panel.
         if (Time.unscaledTime < _feedbackUntil)
         {
-            Color feedbackColor = GUI.color;
+            Color savedColor = GUI.color;
             GUI.color = _feedbackColor;
             GUI.Label(new Rect(Screen.width / 2f - 150, Screen.height * .62f, 300, 30), _feedback, GUI.skin.label);
-            GUI.color = feedbackColor;
+            GUI.color = savedColor;
         }
         int players = _ship.CrewFrame?.Rows.Length ?? 0;
         bool solo = RowingSoloTest.IsActive(_ship); bool helm = _ship.HelmsmanSeated;

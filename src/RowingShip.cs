@@ -707,16 +707,16 @@ namespace BetterRowing
             {
                 float offset;
                 if (!Plugin.Instance.AnimatedOars.Value || !Active || !InWater || !slot.Timeline.Sample(epoch, out offset)) { StopRendered(slot); continue; }
-                RowingVisualMessage attempt = slot.Timeline.Current;
-                Player sailor = Crew(attempt.Player, slot.Index);
+                RowingVisualMessage message = slot.Timeline.Current;
+                Player sailor = Crew(message.Player, slot.Index);
                 long latest;
                 // An older message for a player who already has a newer one on another seat is not
                 // rendered, so one sailor never plays two strokes.
-                if (_playerVisualRevision.TryGetValue(attempt.Player, out latest) && attempt.Revision < latest) { StopRendered(slot); continue; }
+                if (_playerVisualRevision.TryGetValue(message.Player, out latest) && message.Revision < latest) { StopRendered(slot); continue; }
                 if (!sailor) { StopRendered(slot); continue; }
                 if (slot.Rendered && slot.Rendered != sailor) StopRendered(slot);
                 slot.Rendered = sailor;
-                RowingVisual.StartStroke(sailor, this, slot.Index, attempt, offset);
+                RowingVisual.StartStroke(sailor, this, slot.Index, message, offset);
             }
         }
 
@@ -779,17 +779,17 @@ namespace BetterRowing
                 // finished and it is removed.
                 float envelope = RowingMath.Pulse(now - s.Started, s.Period * 0.75f);
                 if (envelope == 0 || !s.Player || s.Player.IsDead() || !_ship.IsPlayerInBoat(s.Player) || !Seated(s.Player, s.Seat) || _ship.m_shipControlls.GetUser() == item.Key) { _expired.Add(item.Key); continue; }
-                int releasedWithMe = 0;
+                int coordinated = 0;
                 foreach (Stroke other in _strokes.Values)
                 {
                     if (!RowingCrewRules.Coordinates(s.Beat, s.RhythmRevision, s.Direction, other.Beat, other.RhythmRevision, other.Direction, other.Quality, now - other.Started, other.Period * 0.75f)
                         || !other.Player || other.Player.IsDead() || !_ship.IsPlayerInBoat(other.Player) || _ship.m_shipControlls.GetUser() == other.Player.GetPlayerID() || !Seated(other.Player, other.Seat)) continue;
                     // The count includes this stroke itself when the coordination rule matches it,
                     // so two means at least one partner.
-                    releasedWithMe++;
+                    coordinated++;
                 }
-                float contribution = RowingStrokeRules.Power(p.CrewPower.Value, s.Skill, s.Quality, envelope, releasedWithMe, s.Direction);
-                if (releasedWithMe >= 2 && s.RhythmRevision == Rhythm.Revision) RecordCrewBonus(s.Beat, s.Direction, releasedWithMe);
+                float contribution = RowingStrokeRules.Power(p.CrewPower.Value, s.Skill, s.Quality, envelope, coordinated, s.Direction);
+                if (coordinated >= 2 && s.RhythmRevision == Rhythm.Revision) RecordCrewBonus(s.Beat, s.Direction, coordinated);
                 thrust += contribution; yaw += RowingStrokeRules.Yaw(s.Side, contribution, p.Yaw.Value);
             }
             foreach (long id in _expired) _strokes.Remove(id);

@@ -109,7 +109,7 @@ public sealed class RowingSoloPreview : MonoBehaviour
             Plugin.Instance.BeatSound.Value && !Application.isBatchMode,
             Plugin.Instance.BeatVolume.Value * sfx);
         // False between strokes; no visual message is sent for that frame.
-        if (!RowingPreviewRules.Sample(_rhythm, time, out long beat, out float quality)) return;
+        if (!RowingPreviewRules.Sample(_rhythm, time, out long beat, out float phase)) return;
         if (beat != _lastBeat)
         {
             _lastBeat = beat;
@@ -124,7 +124,7 @@ public sealed class RowingSoloPreview : MonoBehaviour
             Side = RowingMath.Side(_rowing.transform.InverseTransformPoint(anchor.position).x),
             Issued = _rhythm.At(beat), Started = _rhythm.At(beat) + RowingVisualWire.LeadSeconds, Duration = _rhythm.Period
         };
-        RowingVisual.StartStroke(_player, _rowing, _seat, message, quality);
+        RowingVisual.StartStroke(_player, _rowing, _seat, message, phase);
     }
 
     void Stop()

@@ -87,10 +87,10 @@ namespace BetterRowing
                 }
                 // The blade's half-thickness and its tilted width are subtracted, so clearance
                 // measures the blade's lowest edge.
-                var bladeLength = Mathf.Abs(transform.TransformVector(new Vector3(0f, 0.027f, 0f)).y);
-                var originClear = origin.y - originHeight - bladeLength
+                var halfThickness = Mathf.Abs(transform.TransformVector(new Vector3(0f, 0.027f, 0f)).y);
+                var originClear = origin.y - originHeight - halfThickness
                     - Mathf.Abs(transform.TransformVector(new Vector3(0f, 0f, 0.18f)).y);
-                var offsetClear = offset.y - offsetHeight - bladeLength
+                var offsetClear = offset.y - offsetHeight - halfThickness
                     - Mathf.Abs(transform.TransformVector(new Vector3(0f, 0f, 0.13f)).y);
                 var point = originClear <= offsetClear ? origin : offset;
                 point.y = originClear <= offsetClear ? originHeight : offsetHeight;

@@ -79,10 +79,10 @@ namespace BetterRowing {
       // accumulate.
       Restore();
       Limited=false;WaterAvailable=true;GripError=0;_extraLean=0;
-      var first0=World(authored.position,authored.rotation);
-      var second0=World(authored.secondPosition,authored.secondRotation);
-      First=Adapt(first0,_portA,phase,water,0,dt,ref _deltaA,ref _hasA);
-      if(_portB!=null) Second=Adapt(second0,_portB,phase,water,1,dt,ref _deltaB,ref _hasB);
+      var authoredFirst=World(authored.position,authored.rotation);
+      var authoredSecond=World(authored.secondPosition,authored.secondRotation);
+      First=Adapt(authoredFirst,_portA,phase,water,0,dt,ref _deltaA,ref _hasA);
+      if(_portB!=null) Second=Adapt(authoredSecond,_portB,phase,water,1,dt,ref _deltaB,ref _hasB);
       if(!animateArms || weight<=0) return;
       // Saved only when arms are solved; Restore relies on _applied to skip stale rotations.
       for(int i=0;i<_bones.Length;i++) _before[i]=_bones[i].localRotation;
@@ -102,10 +102,10 @@ namespace BetterRowing {
         Limited=true;float lo=0,hi=1;
         for(int n=0;n<8;n++) {
           float u=(lo+hi)*.5f;
-          First=Between(first0,target,_portA,u);if(_portB!=null)Second=Between(second0,secondTarget,_portB,u);ResetArms();SolveHands();
+          First=Between(authoredFirst,target,_portA,u);if(_portB!=null)Second=Between(authoredSecond,secondTarget,_portB,u);ResetArms();SolveHands();
           if(Reachable)lo=u;else hi=u;
         }
-        First=Between(first0,target,_portA,lo);if(_portB!=null)Second=Between(second0,secondTarget,_portB,lo);ResetArms();SolveHands();
+        First=Between(authoredFirst,target,_portA,lo);if(_portB!=null)Second=Between(authoredSecond,secondTarget,_portB,lo);ResetArms();SolveHands();
       }
       // Weight is clamped so values above 1 act as full correction.
       for(int i=0;i<_bones.Length;i++) _bones[i].localRotation=Quaternion.Slerp(_before[i],_bones[i].localRotation,Mathf.Clamp01(weight));
@@ -164,9 +164,9 @@ namespace BetterRowing {
       float sidePitch=Mathf.Abs(Vector3.Dot(forward,_boat.right));
       // Port half-height minus 3.5 cm over 6 cm bounds the pitch; for size.y 0.2 and sidePitch 1,
       // atan(0.065/0.06) is about 47 degrees.
-      float yawLimit=Mathf.Atan(Mathf.Max(.01f,port.size.y*.5f-.035f)*sidePitch/.06f);
+      float pitchLimit=Mathf.Atan(Mathf.Max(.01f,port.size.y*.5f-.035f)*sidePitch/.06f);
       // Down pitch is capped at 65 degrees and up pitch at 35 degrees beyond the port limit.
-      float min=-Mathf.Min(yawLimit,65*Mathf.Deg2Rad),max=Mathf.Min(yawLimit,35*Mathf.Deg2Rad);
+      float min=-Mathf.Min(pitchLimit,65*Mathf.Deg2Rad),max=Mathf.Min(pitchLimit,35*Mathf.Deg2Rad);
       float clamped=Mathf.Clamp(pitch,min,max);
       // This hull allows only ±0.25 degrees around the authored pitch.
       if(_profile.boat=="VikingShip_Ashlands") { float cap=DrakkarWaveCorrectionDegrees*Mathf.Deg2Rad;clamped=Mathf.Clamp(clamped,neutral-cap,neutral+cap); }
