@@ -48,7 +48,7 @@ public static class RowingDrumPattern
         float[] source = (boosted ? LoudMain : Main).Value[variation & 1];
         // The stroke is cut to end 0.38 seconds before the next beat so consecutive hits never
         // overlap. Example: period 0.8 allows 0.42 s, or 20160 frames.
-        int frames = Math.Min(source.Length / Channels, (int)Math.Floor((period - .35 - .03) * Rate));
+        int frames = Math.Min(source.Length / Channels, (int)Math.Floor((period - RowingBeatPlanner.LookAhead - .03) * Rate));
         float[] output = new float[frames * Channels];
         // Copies interleaved stereo, so the length is frames times two.
         Array.Copy(source, output, output.Length);

@@ -99,7 +99,7 @@ namespace BetterRowing
                         // Cancel when the beat is already past by more than tolerance, implausibly
                         // far ahead (over 0.45 s), or too close (60 ms or less) to reschedule
                         // while still off by more than tolerance.
-                        if (translated < -tolerance || translated > .35 + .1 || (Due - dsp <= .06 && Math.Abs(projected - Due) > tolerance))
+                        if (translated < -tolerance || translated > RowingBeatPlanner.LookAhead + .1 || (Due - dsp <= .06 && Math.Abs(projected - Due) > tolerance))
                         { Source.Stop(); Pending = false; Cancelled++; }
                         else if (Due - dsp > .06 && translated > .06 && Math.Abs(projected - Due) > tolerance) { Source.SetScheduledStartTime(projected); Due = projected; }
                     }
