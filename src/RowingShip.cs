@@ -795,8 +795,7 @@ namespace BetterRowing
             foreach (long id in _expired) _strokes.Remove(id);
             // Total thrust is clamped to [-3, 4] and then scaled down near the boat's speed limit.
             thrust = Mathf.Clamp(thrust, -3, 4); float forward = _ship.GetSpeed();
-            float limit = SpeedLimit;
-            float authority = RowingMath.SpeedTaper(thrust, forward, limit);
+            float authority = RowingMath.SpeedTaper(thrust, forward, SpeedLimit);
             Vector3 direction = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
             _body.AddForce(direction * (thrust * authority * _ship.m_backwardForce * _body.mass * dt), ForceMode.Impulse);
             // Yaw torque is clamped to ±0.7 as an acceleration, so it turns the same whatever the

@@ -105,8 +105,8 @@ namespace BetterRowing
             {
                 // The product of depth and speed scales. Full depth is reached 18 cm below the wet
                 // threshold, and full speed is 2.48 m/s.
-                result.Pull = (float)(Math.Min(1f, Math.Max(0f, (-clearance + 0.012f) / 0.18f))
-                    * Math.Min(1f, Math.Max(0f, (speed - 0.08f) / 2.4f)));
+                result.Pull = Math.Min(1f, Math.Max(0f, (-clearance + 0.012f) / 0.18f))
+                    * Math.Min(1f, Math.Max(0f, (speed - 0.08f) / 2.4f));
                 _pulled |= result.Pull > 0.03f;
                 // At most one wake ring is raised per beat while pulling.
                 if (result.Pull > 0.03f && phaseBeats > _wakeIndex)
