@@ -35,7 +35,7 @@ namespace BetterRowing
         private void Install(RowingPortData[] ports,Shader waterShader)
         {
             if(ports.Length==0)throw new InvalidOperationException("No fitted oar-port layout for this boat.");
-            var bounds=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(ports,p=>p.Cutters));
+            var bounds=ports.SelectMany(p=>p.Cutters).ToArray();
             // ToArray takes a snapshot before any meshes are swapped. The exclude callback and
             // this mod's own "BetterRowing" objects are skipped so that generated frames are never
             // cut again.
