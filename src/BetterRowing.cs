@@ -42,7 +42,7 @@ namespace BetterRowing {
         internal ConfigEntry<bool> SoloTest;
         private Harmony _harmony;
         private Texture2D _iconTexture; private Sprite _icon;
-        internal void LoggerForNetwork(string message) { Logger.LogDebug(message); }
+        internal void LogNetwork(string message) { Logger.LogDebug(message); }
         internal void WarnVisual(string message) { Logger.LogWarning(message); }
         private ConfigEntry<float> Number(string key, float value, float min, float max, string description) { return Config.Bind("Rowing", key, value, new ConfigDescription(description, new AcceptableValueRange<float>(min, max))); }
         private void Awake() {

@@ -560,7 +560,7 @@ namespace BetterRowing
                 // Good; Result maps these codes to the on-screen text.
                 Reward(sender, RowingProgression.Crew(quality, _ship.GetSpeed(), RowingSoloTest.IsActive(this), perfectChain), quality >= 0.99f ? 2 : 1);
             }
-            catch (Exception error) { Plugin.Instance.LoggerForNetwork("Ignored rowing packet: " + error.GetType().Name); }
+            catch (Exception error) { Plugin.Instance.LogNetwork("Ignored rowing packet: " + error.GetType().Name); }
         }
 
         void Reward(long sender, float xp, int feedback) { _view.InvokeRPC(sender, ResultRpc, xp, feedback); }
@@ -569,7 +569,7 @@ namespace BetterRowing
         {
             if (!_view.IsValid() || sender != _view.GetZDO().GetOwner() || Application.isBatchMode) return;
             try { SyncVisualOwner(); RowingVisualMessage message; if (packet.Size() <= RowingVisualWire.MaxBytes && RowingVisualWire.TryDecode(packet.GetArray(), out message)) AcceptVisual(message, sender); }
-            catch (Exception error) { Plugin.Instance?.LoggerForNetwork("Ignored rowing visual packet: " + error.GetType().Name); }
+            catch (Exception error) { Plugin.Instance?.LogNetwork("Ignored rowing visual packet: " + error.GetType().Name); }
         }
 
         static string AttachPath(Transform point, Transform root)
